@@ -178,7 +178,7 @@ namespace Module.Bos6000.Spc.Views
             MrChart.Refresh();
         }
 
-        public void ExportReport(object sender, EventArgs e)
+        public async void ExportReport(object sender, EventArgs e)
         {
             if (_spcResult == null)
             {
@@ -202,12 +202,12 @@ namespace Module.Bos6000.Spc.Views
                 }
                 // Passes the live plot objects rather than copies of the data, together with the
                 // chosen folder.
-                SpcReportGenerator.GenerateReportAsync(_spcResult, IChart.Plot, MrChart.Plot, _templatePath, folderDialog.FolderName, _viewModel.SelectedParameterName, _viewModel.SpotName);
+                await SpcReportGenerator.GenerateReportAsync(_spcResult, IChart.Plot, MrChart.Plot, _templatePath, folderDialog.FolderName, _viewModel.SelectedParameterName, _viewModel.SpotName);
                 SolleRa.WpfModule.Controls.Controls.MessageBox.Success("导出成功!");
             }
             catch (Exception ex)
             {
-                // Exceptions thrown while showing the dialog or starting the report are logged
+                // Exceptions thrown while showing the dialog or writing the report are logged
                 // together with the exception and shown to the user with its message.
                 Log.Error($"导出SPC报告失败", ex);
                 SolleRa.WpfModule.Controls.Controls.MessageBox.Error($"导出SPC报告失败", ex.Message);
