@@ -105,6 +105,25 @@ public class SpcTests
     }
 
     [Fact]
+    public async Task ViewModel_LogsFailuresOfLoadingAndOfAnalysis()
+    {
+        var log = new StringWriter();
+        Console.SetError(log);
+        Seed();
+        File.Delete(Constants.LocalDbConfigFilePath);
+        _ = new BosSpcViewModel();
+        Assert.Contains("获取本地数据库配置失败", log.ToString());
+
+        Seed();
+        var viewModel = new BosSpcViewModel();
+        File.Delete(Constants.LocalDbConfigFilePath);
+        log.GetStringBuilder().Clear();
+        // The error box that follows the log line needs WPF, which does not load here.
+        await Record.ExceptionAsync(() => viewModel.LoadSpcDataCommand.ExecuteAsync(null));
+        Assert.Contains("获取本地数据库配置失败", log.ToString());
+    }
+
+    [Fact]
     public async Task Repository_FiltersBySpotAndInclusiveTimes_AndRejectsUnknownNames()
     {
         var repository = new BosSpcRepository(Seed(("A", 1), ("A", 2), ("B", 3), ("A", 4), ("A", 5)));

@@ -21,7 +21,9 @@ using Module.Bos6000.Spc.Services;
 using ScottPlot;
 using Spc;
 using SolleRa.Config;
+using SolleRa.Logger;
 using SolleRa.Sugar;
+using SolleRa.WpfModule.Controls.Controls;
 using SolleRa.WpfModule.Data;
 
 namespace Module.Bos6000.Spc.ViewModels;
@@ -101,10 +103,13 @@ public partial class BosSpcViewModel : ObservableObject
     /// </summary>
     public BosSpcViewModel()
     {
-        // The task is discarded, so the constructor returns before the parameter map and spot
-        // names are filled. Any exception raised inside, including a missing config, is stored in
-        // that task rather than thrown here.
-        _ = InitAvailableParameters();
+        // The constructor does not wait for the parameter map and spot names. A failure inside,
+        // including a missing config, is logged and shown once the task faults.
+        InitAvailableParameters().ContinueWith(task =>
+        {
+            Log.Error("加载SPC参数失败", task.Exception);
+            MessageBox.Error("加载SPC参数失败", task.Exception!.GetBaseException().Message);
+        }, TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously);
     }
 
     /// <summary>
@@ -213,8 +218,11 @@ public partial class BosSpcViewModel : ObservableObject
             OnPropertyChanged(nameof(SpcResult));
             UpdateChart();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            // The failure is logged and shown; the previous result and charts stay as they are.
+            Log.Error("SPC分析失败", ex);
+            MessageBox.Error("SPC分析失败", ex.Message);
         }
     }
 
