@@ -153,12 +153,12 @@ public class SpcTests
     }
 
     [Fact]
-    public async Task Service_SigmaZero_GivesZeroCapability_AndPointsOnTheLimitsAreNotAnomalies()
+    public async Task Service_SigmaZero_GivesInfiniteCapability_AndPointsOnTheLimitsAreNotAnomalies()
     {
         var result = await Analyse(12, 8, 5, 5, 5);
 
-        Assert.Equal(0, result.CP);
-        Assert.Equal(0, result.CPK);
+        Assert.Equal(double.PositiveInfinity, result.CP);
+        Assert.Equal(double.NegativeInfinity, result.CPK);
         Assert.Equal(LowestAdvice, result.CapabilitySuggestion);
         Assert.Empty(result.AnomalousPoints);
     }

@@ -173,13 +173,15 @@ namespace Module.Bos6000.Spc.Services
             // 估计标准差 (使用移动极差估计)
             var sigma = result.MR_CL / 1.128; // d2 = 1.128 for n=2
 
-            // Sigma is zero only when every consecutive pair is equal. Cp and Cpk are then set to
-            // 0, which GenerateCapabilitySuggestion maps to its lowest band.
+            // Sigma is zero only when every consecutive pair is equal. Cp is then infinite, and so
+            // is Cpk, negative when the centre line lies outside the specification limits.
             if (sigma == 0)
             {
                 // 如果标准差为0，说明数据完全一致，过程能力无限大
-                result.CP = 0;
-                result.CPK = 0;
+                result.CP = double.PositiveInfinity;
+                result.CPK = Math.Min(usl - result.I_CL, result.I_CL - lsl) < 0
+                    ? double.NegativeInfinity
+                    : double.PositiveInfinity;
                 return;
             }
 
