@@ -138,18 +138,18 @@ public partial class BosSpcViewModel : ObservableObject
         // mapped columns of BosRecord are kept.
         var numProps = new List<string>()
         {
-            nameof(BosRecord.ABosRecord.IActual1),
-            nameof(BosRecord.ABosRecord.IActual2),
-            nameof(BosRecord.ABosRecord.IActual3),
-            nameof(BosRecord.ABosRecord.Pha1),
-            nameof(BosRecord.ABosRecord.Pha2),
-            nameof(BosRecord.ABosRecord.Pha3),
-            nameof(BosRecord.ABosRecord.VoltageActualValue),
-            nameof(BosRecord.ABosRecord.CurrentActualValue),
-            nameof(BosRecord.ABosRecord.WeldTimeActualValue),
-            nameof(BosRecord.ABosRecord.EnergyActualValue),
-            nameof(BosRecord.ABosRecord.PowerActualValue),
-            nameof(BosRecord.ABosRecord.ResistanceActualValue),
+            nameof(BosRecord.IActual1),
+            nameof(BosRecord.IActual2),
+            nameof(BosRecord.IActual3),
+            nameof(BosRecord.Pha1),
+            nameof(BosRecord.Pha2),
+            nameof(BosRecord.Pha3),
+            nameof(BosRecord.VoltageActualValue),
+            nameof(BosRecord.CurrentActualValue),
+            nameof(BosRecord.WeldTimeActualValue),
+            nameof(BosRecord.EnergyActualValue),
+            nameof(BosRecord.PowerActualValue),
+            nameof(BosRecord.ResistanceActualValue),
         };
 
         // Assigning the backing field raises no change notification, so bindings to

@@ -1,8 +1,7 @@
 /*
  * One weld as the line's data acquisition stores it in bos_record: the part's serial number, the
  * spot, the time and twelve measured values. Each measured column carries its own description,
- * which the SPC view shows as the parameter's name. ABosRecord carries the same members under a
- * second name and declares no column of its own.
+ * which the SPC view shows as the parameter's name.
  */
 using SqlSugar;
 
@@ -103,10 +102,5 @@ namespace Biz.Bos6000
         /// </summary>
         [SugarColumn(ColumnName = "resistance_actual_value", ColumnDescription = "实际电阻")]
         public double? ResistanceActualValue { get; set; }
-
-        /// <summary>
-        /// 博世点焊记录（同名成员）
-        /// </summary>
-        public class ABosRecord : BosRecord { }
     }
 }
