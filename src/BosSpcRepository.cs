@@ -16,11 +16,11 @@ namespace Module.Bos6000.Spc
 {
     public class BosSpcRepository
     {
-        private readonly Sugar _S;
+        private readonly Sugar _sugar;
 
         public BosSpcRepository(Sugar sugar)
         {
-            _S = sugar;
+            _sugar = sugar;
         }
 
         /// <summary>
@@ -42,7 +42,7 @@ namespace Module.Bos6000.Spc
                 throw new ArgumentException($"'{parameterName}' is not a valid property of BosRecord.");
             }
 
-            var entityInfo = _S.GetDb().EntityMaintenance.GetEntityInfo<BosRecord>();
+            var entityInfo = _sugar.GetDb().EntityMaintenance.GetEntityInfo<BosRecord>();
             var columnInfo = entityInfo.Columns.FirstOrDefault(c => c.PropertyName == parameterName);
 
             // 如果找到了对应的列，使用数据库列名，否则使用参数名作为列名
@@ -52,7 +52,7 @@ namespace Module.Bos6000.Spc
             // which merges all spots into one series. Rows whose chosen column is null are removed
             // in SQL, and the select fills the tuple by position with the chosen column, then
             // create_time, then serial_no.
-            var queryResult = await _S.GetDb().Queryable<BosRecord>()
+            var queryResult = await _sugar.GetDb().Queryable<BosRecord>()
                 .Where(r => r.CreateTime >= startTime
                     && r.CreateTime <= endTime)
                 .WhereIF(!string.IsNullOrEmpty(spotName), r => r.SpotName == spotName)

@@ -11,11 +11,11 @@ namespace Biz.Bos6000
     /// </summary>
     public class BosRepository
     {
-        private readonly Sugar _S;
+        private readonly Sugar _sugar;
 
         public BosRepository(Sugar sugar)
         {
-            _S = sugar;
+            _sugar = sugar;
         }
 
         /// <summary>
@@ -23,7 +23,7 @@ namespace Biz.Bos6000
         /// </summary>
         public Task<List<string?>> GetAllSpotNames()
         {
-            return _S.GetDb().Queryable<BosRecord>()
+            return _sugar.GetDb().Queryable<BosRecord>()
                 .OrderBy(r => r.SpotName)
                 .Select<string?>("DISTINCT spot_name")
                 .ToListAsync();
