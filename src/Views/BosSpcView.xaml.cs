@@ -45,9 +45,7 @@ namespace Module.Bos6000.Spc.Views
             InitializeComponent();
 
             // 初始化并设置 ViewModel
-            _viewModel = new BosSpcViewModel
-            {
-            };
+            _viewModel = new BosSpcViewModel();
             DataContext = _viewModel;
             _viewModel.PropertyChanged += ViewModel_PropertyChanged;
 
@@ -111,9 +109,9 @@ namespace Module.Bos6000.Spc.Views
                 signal.MaximumMarkerSize = 20;
 
                 // 添加控制线
-                IChart.Plot.Add.HorizontalLine((double)result.I_UCL, 2, Colors.Red, LinePattern.Dashed).LabelText = "UCL";
-                IChart.Plot.Add.HorizontalLine((double)result.I_CL, 2, Colors.BlueViolet, LinePattern.Solid).LabelText = "CL";
-                IChart.Plot.Add.HorizontalLine((double)result.I_LCL, 2, Colors.Red, LinePattern.Dashed).LabelText = "LCL";
+                IChart.Plot.Add.HorizontalLine(result.I_UCL, 2, Colors.Red, LinePattern.Dashed).LabelText = "UCL";
+                IChart.Plot.Add.HorizontalLine(result.I_CL, 2, Colors.BlueViolet, LinePattern.Solid).LabelText = "CL";
+                IChart.Plot.Add.HorizontalLine(result.I_LCL, 2, Colors.Red, LinePattern.Dashed).LabelText = "LCL";
 
                 // 设置标题和标签
                 IChart.Plot.Title("I-Chart (个体值图)");
@@ -127,16 +125,15 @@ namespace Module.Bos6000.Spc.Views
             MrChart.Plot.Clear();
             if (result != null && result.MovingRanges.Any())
             {
-                // Each moving range is converted to double, because Signal takes a double array.
-                var mr = result.MovingRanges.Select((d) => (double)d).ToArray();
+                var mr = result.MovingRanges.ToArray();
                 var mrSignal = MrChart.Plot.Add.Signal(mr);
                 mrSignal.LegendText = "移动极差";
                 mrSignal.MaximumMarkerSize = 20;
 
                 // 添加控制线
-                MrChart.Plot.Add.HorizontalLine((double)result.MR_UCL, 2, Colors.Red, LinePattern.Dashed).LabelText = "UCL";
-                MrChart.Plot.Add.HorizontalLine((double)result.MR_CL, 2, Colors.BlueViolet, LinePattern.Solid).LabelText = "CL";
-                MrChart.Plot.Add.HorizontalLine((double)result.MR_LCL, 2, Colors.Red, LinePattern.Dashed).LabelText = "LCL";
+                MrChart.Plot.Add.HorizontalLine(result.MR_UCL, 2, Colors.Red, LinePattern.Dashed).LabelText = "UCL";
+                MrChart.Plot.Add.HorizontalLine(result.MR_CL, 2, Colors.BlueViolet, LinePattern.Solid).LabelText = "CL";
+                MrChart.Plot.Add.HorizontalLine(result.MR_LCL, 2, Colors.Red, LinePattern.Dashed).LabelText = "LCL";
 
                 // 设置标题和标签
                 MrChart.Plot.Title("MR-Chart (移动极差图)");
@@ -209,8 +206,8 @@ namespace Module.Bos6000.Spc.Views
             {
                 // Exceptions thrown while showing the dialog or writing the report are logged
                 // together with the exception and shown to the user with its message.
-                Log.Error($"导出SPC报告失败", ex);
-                SolleRa.WpfModule.Controls.Controls.MessageBox.Error($"导出SPC报告失败", ex.Message);
+                Log.Error("导出SPC报告失败", ex);
+                SolleRa.WpfModule.Controls.Controls.MessageBox.Error("导出SPC报告失败", ex.Message);
             }
         }
     }
