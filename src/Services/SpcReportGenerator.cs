@@ -45,12 +45,12 @@ namespace Module.Bos6000.Spc.Services
             // 读取模板文件
             string template = await File.ReadAllTextAsync(templatePath);
 
-            // 将Plot转换为Base64编码
-            var iChartImageBase64 = ConvertPlotToBase64(iChartPlot);
+            // 将Plot保存为PNG文件
+            var iChartImagePath = SavePlotAsPng(iChartPlot);
             // The map built next reads DataPoints[0] and calls Max/Min, so a result with no points
             // throws before anything is written. Start and end times are the first and last points
             // in list order, and Sigma repeats the service's MR_CL / 1.128 estimate.
-            var mrChartImageBase64 = ConvertPlotToBase64(mrChartPlot);
+            var mrChartImagePath = SavePlotAsPng(mrChartPlot);
 
             // 替换模板占位符
             var replacements = new Dictionary<string, string>
@@ -79,8 +79,8 @@ namespace Module.Bos6000.Spc.Services
                 { "{{I_LCL}}", result.I_LCL.ToString("F4") },
                 { "{{MR_UCL}}", result.MR_UCL.ToString("F4") },
                 { "{{MR_CL}}", result.MR_CL.ToString("F4") },
-                { "{{IChartImageBase64}}", iChartImageBase64 },
-                { "{{MRChartImageBase64}}", mrChartImageBase64 },
+                { "{{IChartImageBase64}}", iChartImagePath },
+                { "{{MRChartImageBase64}}", mrChartImagePath },
                 { "{{Average}}", result.I_CL.ToString("F4") },
                 { "{{MaxValue}}", result.DataPoints.Max(dp => dp.Value).ToString("F4") },
                 { "{{MinValue}}", result.DataPoints.Min(dp => dp.Value).ToString("F4") },
@@ -114,7 +114,7 @@ namespace Module.Bos6000.Spc.Services
             return outputFilePath;
         }
 
-        private static string ConvertPlotToBase64(Plot plot)
+        private static string SavePlotAsPng(Plot plot)
         {
             if (!Directory.Exists(ImageCachePath))
             {
@@ -124,8 +124,7 @@ namespace Module.Bos6000.Spc.Services
             // cache files are never removed here.
             var fileName = Path.Combine(ImageCachePath, $"{DateTime.Now:yyyyMMddHHmmss}_{Guid.NewGuid():N}.png");
             // Each chart is rendered at a fixed 1000 × 600 pixels, whatever the on-screen size.
-            var image = plot.SavePng(fileName, 1000, 600);
-            return image.Path;
+            return plot.SavePng(fileName, 1000, 600).Path;
         }
 
         /// <summary>
